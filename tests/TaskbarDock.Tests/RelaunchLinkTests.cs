@@ -20,7 +20,7 @@ namespace TaskbarDock.Tests
         public void RelaunchCommandGivesALinkNamedByTheDisplayName()
         {
             Window("DockTest Editor", true, 7001);
-            Receiver(7001, 1, "_RelaunchCommand", "/usr/bin/editor", "_RelaunchDisplayNameResource", " Dock<Test>: Editor? ",
+            Receiver(7001, 1, "_RelaunchCommand", "/usr/bin/editor", "_RelaunchDisplayNameResource", " Dock<Test>: Edi|\ttor? ",
                 "_RelaunchIconResource", "/usr/share/editor.ico", "_ModelID", "DockTest.Editor");
 
             string Link = AppIntegrationInterface.CreateRelaunchLink("Editor", new List<string> { "dockTEST editor" });
