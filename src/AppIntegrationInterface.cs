@@ -762,7 +762,7 @@ namespace TaskbarDock
                 }
 
                 // The copied link keeps the source's model ID unless a new one was reported.
-                if (BinnedID != "")
+                if (BinnedID != "" && File.Exists(LinkPath))
                     ShellLinks.ResaveLinkWithModelID(LinkPath, BinnedID);
             }
             else if (LaunchCommand != "" && File.Exists(LaunchCommand))
