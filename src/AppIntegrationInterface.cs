@@ -414,7 +414,7 @@ namespace TaskbarDock
                 return false;
             }
 
-            RenvaVex.Common.Win32.EnumWindows(MyEnumWindowsProc2, IntPtr.Zero);
+            RenvaVex.Common.Win32.EnumWindows(PinnedWindowsEnumProc, IntPtr.Zero);
 
             // With a filter, the flat Z-order lists are rebuilt from the buckets; e.g. filter
             // ["B","A"] with windows found as A then B yields B then A.
@@ -439,7 +439,7 @@ namespace TaskbarDock
 
             // Called for every top-level window; always returns true so enumeration never stops
             // early.
-            bool MyEnumWindowsProc2(IntPtr hwnd, IntPtr lParam)
+            bool PinnedWindowsEnumProc(IntPtr hwnd, IntPtr lParam)
             {
                 bool IsCurrentlyBinned = false;
                 string MatchedBinGroupName = "";
@@ -571,7 +571,7 @@ namespace TaskbarDock
 
             List<IntPtr> PotentialMatches = new List<IntPtr>();
 
-            RenvaVex.Common.Win32.EnumWindows(MyEnumWindowsProc, IntPtr.Zero);
+            RenvaVex.Common.Win32.EnumWindows(RelaunchCandidatesEnumProc, IntPtr.Zero);
 
             string Result = "";
             foreach (IntPtr Handle in PotentialMatches)
@@ -585,7 +585,7 @@ namespace TaskbarDock
 
             // Candidates are visible, titled windows without the "TaskbarDock.IsPinned" property
             // whose title matches one of WindowTitles on the first 100 characters, ignoring case.
-            bool MyEnumWindowsProc(IntPtr hwnd, IntPtr lParam)
+            bool RelaunchCandidatesEnumProc(IntPtr hwnd, IntPtr lParam)
             {
                 if (!RenvaVex.Common.Win32.IsWindowVisible(hwnd))
                                 return true;
