@@ -672,7 +672,7 @@ namespace TaskbarDock
             string RelaunchIcon = RegistryUtils.LoadCU(Constants.Registry.AppIntegrationData, PID + "_RelaunchIconResource");
             string LaunchCommand = RegistryUtils.LoadCU(Constants.Registry.AppIntegrationData, PID + "_LaunchCommand");
             string LaunchLink = RegistryUtils.LoadCU(Constants.Registry.AppIntegrationData, PID + "_LaunchLink");
-            string BinnedID = RegistryUtils.LoadCU(Constants.Registry.AppIntegrationData, PID + "_ModelID");
+            string ModelID = RegistryUtils.LoadCU(Constants.Registry.AppIntegrationData, PID + "_ModelID");
 
             //Clear relaunch info from registry
             RegistryUtils.DeleteValueCU(Constants.Registry.AppIntegrationData, PID + "_RelaunchDisplayNameResource");
@@ -692,17 +692,15 @@ namespace TaskbarDock
 
             if (RelaunchDisplayName.Trim() != "")
             {
-                string IndirectRelaunchName = RelaunchDisplayName;
+                string ResolvedRelaunchName = RelaunchDisplayName;
 
                 // A display name starting with "@" is an indirect resource string and is resolved
                 // through the shell; a blank result falls back to DefaultName.
                 if (RelaunchDisplayName.StartsWith("@"))   //Indirect string
-                    IndirectRelaunchName = Win32.SHLoadIndirectString(RelaunchDisplayName);
-                else
-                    IndirectRelaunchName = RelaunchDisplayName;
+                    ResolvedRelaunchName = Win32.SHLoadIndirectString(RelaunchDisplayName);
 
-                if (IndirectRelaunchName.Trim() != "")
-                    FriendlyName = IndirectRelaunchName.Trim();
+                if (ResolvedRelaunchName.Trim() != "")
+                    FriendlyName = ResolvedRelaunchName.Trim();
             }
 
             //Ensure valid filename
@@ -742,7 +740,7 @@ namespace TaskbarDock
                 try
                 {
                     ShellLinks.CreateLinkBasic(LinkPath, RelaunchCommand, "", "", RelaunchIcon,
-                        BinnedID);
+                        ModelID);
                 }
                 catch (Exception Ex)
                 {
@@ -762,8 +760,8 @@ namespace TaskbarDock
                 }
 
                 // The copied link keeps the source's model ID unless a new one was reported.
-                if (BinnedID != "" && File.Exists(LinkPath))
-                    ShellLinks.ResaveLinkWithModelID(LinkPath, BinnedID);
+                if (ModelID != "" && File.Exists(LinkPath))
+                    ShellLinks.ResaveLinkWithModelID(LinkPath, ModelID);
             }
             else if (LaunchCommand != "" && File.Exists(LaunchCommand))
             {
@@ -777,7 +775,7 @@ namespace TaskbarDock
 
                 try
                 {
-                    ShellLinks.CreateLinkBasic(LinkPath, LaunchCommand, CommandDirectory, "", "", BinnedID);
+                    ShellLinks.CreateLinkBasic(LinkPath, LaunchCommand, CommandDirectory, "", "", ModelID);
                 }
                 catch (Exception Ex)
                 {
@@ -791,8 +789,8 @@ namespace TaskbarDock
                 return "";
 
             // The model ID is set again on the finished link whichever path created it.
-            if (BinnedID != "")
-                ShellLinks.SetLinkModelID(LinkPath, BinnedID);
+            if (ModelID != "")
+                ShellLinks.SetLinkModelID(LinkPath, ModelID);
 
             //Return result
             return LinkPath;
