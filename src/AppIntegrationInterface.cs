@@ -132,8 +132,8 @@ namespace TaskbarDock
         /// </summary>
         public static List<PinnedWindowData> GetRunningWindowsInfo(string AppTitle, List<string> WindowTitlesFilter)
         {
-            List<string> Names = new List<string>();
-            List<IntPtr> Handles = new List<IntPtr>();
+            List<string> Names;
+            List<IntPtr> Handles;
             GetPinnedItemRunningWindowsAndNames(AppTitle, WindowTitlesFilter, out Handles, out Names);
 
             // The two lists are filled in step by the enumeration; if they ever differ in length,
@@ -303,12 +303,9 @@ namespace TaskbarDock
             return GetPinnedItemRunningLinks(AppTitle, null);
         }
 
-        /// <summary>
-        /// The handles argument only receives output; the list created here is replaced.
-        /// </summary>
         public static List<string> GetPinnedItemRunningLinks(string AppTitle, List<string> WindowTitlesFilter)
         {
-            List<IntPtr> Dummy = new List<IntPtr>();
+            List<IntPtr> Dummy;
             return GetPinnedItemRunningLinks(AppTitle, WindowTitlesFilter, out Dummy);
         }
 
@@ -502,7 +499,7 @@ namespace TaskbarDock
                 ResultPinnedWindowLinkNames.Add(MatchedBinGroupName);
 
                 // The index is set only on a filter match, so buckets exist whenever it is used.
-                if (!(MatchedFilterGroupIndex < 0))
+                if (MatchedFilterGroupIndex >= 0)
                 {
                     ResultPinnedWindows_ByWindowTitleFilter[MatchedFilterGroupIndex].Add(hwnd);
                     ResultPinnedWindowLinkNames_ByWindowTitleFilter[MatchedFilterGroupIndex].Add(MatchedBinGroupName);
@@ -518,7 +515,6 @@ namespace TaskbarDock
         public static bool IsAppPinned(string AppTitle)
         {
             AppIntegration.DataService.PerformSyncIfNeeded();
-            Dictionary<string, string> NamesToLinks = AppIntegration.DataService.PinnedItems.NamesToLinks;
 
             foreach (string Name in AppIntegration.DataService.PinnedItems.Names)
             {
